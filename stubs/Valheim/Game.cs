@@ -109,8 +109,13 @@ public class Player : Humanoid
         Vector3 move = Vector3.zero;
         foreach (KeyCode k in MoveKeys) if (Input.GetKey(k)) move += k == KeyCode.W ? Vector3.forward : k == KeyCode.S ? Vector3.back : k == KeyCode.A ? Vector3.left : Vector3.right;
         SetMoveDir(move.normalized);
-        // Any movement key stands the player up from a seat, the helm or a hold.
-        if (move != Vector3.zero) AttachStop();
+        // Any movement key stands the player up from a seat, the helm or a hold, and ends an emote.
+        if (move != Vector3.zero)
+        {
+            AttachStop();
+            ZDO zdo = GetComponent<ZNetView>().GetZDO();
+            if (zdo.GetString(ZDOVars.s_emote) != "") zdo.Set(ZDOVars.s_emote, "");
+        }
 
         if (Input.GetKeyDown(KeyCode.E) && m_hovering != null)
         {
