@@ -578,13 +578,6 @@ namespace SeaLegs
                     _main.clip = clip;
                     _main.time = (float)pos;
                     _main.Play();
-                    // The name is shown once per Born:Index, so re-attaching the same song after a
-                    // rebuilt source does not announce it again.
-                    if (_shown != _me.Born + ":" + _me.Index)
-                    {
-                        _shown = _me.Born + ":" + _me.Index;
-                        Show(track);
-                    }
                 }
                 else if (!_main.isPlaying)
                 {
@@ -594,6 +587,13 @@ namespace SeaLegs
                 else if (Mathf.Abs(_main.time - (float)pos) > 0.30f)
                 {
                     _main.time = (float)pos;
+                }
+                // The name is shown once per Born:Index, so re-attaching the same song after a
+                // rebuilt source does not announce it again.
+                if (_shown != _me.Born + ":" + _me.Index)
+                {
+                    _shown = _me.Born + ":" + _me.Index;
+                    Show(track);
                 }
             }
             else if (_main != null && _fade <= 0.001f && _main.isPlaying)
