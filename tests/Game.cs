@@ -20,7 +20,7 @@ static class Game
         string songs = Path.Combine(Folder, "BepInEx", "config", "SeaLegs", "songs");
         Directory.CreateDirectory(songs);
         foreach ((string name, float hz) in new[] { ("m_a_inst", 220f), ("m_a_vocals", 440f), ("d", 330f), ("i_b", 262f), ("m_e_vocals", 392f) })
-            File.WriteAllBytes(Path.Combine(songs, name + ".wav"), Wav(hz, 5f));
+            File.WriteAllBytes(Path.Combine(songs, name + ".wav"), Wav(hz, 8f));
         File.WriteAllText(Path.Combine(songs, "f_broken.wav"), "not a sound");
         return new Host(Folder);
     }

@@ -80,6 +80,33 @@ public class SoundTests
         }
     }
 
+    // With "d" disabled, m_a is the only sung song, so every new playlist starts on the clip the last one played.
+    [Fact]
+    public void EachNewPlaylistNamesItsSongEvenOnTheClipJustHeard()
+    {
+        string disabled = Plugin.DisabledSongs.Value;
+        float reshuffle = Plugin.ReshuffleSeconds.Value;
+        try
+        {
+            Plugin.DisabledSongs.Value = "d.wav";
+            Plugin.ReshuffleSeconds.Value = 0f;
+            for (int round = 0; round < 2; round++)
+            {
+                Game.Fresh();
+                Frames.Run(Plugin.ReshuffleSeconds.Value);
+                int before = MessageHud.instance.m_shown.Count;
+                Game.Do("board", "key K", "wait 6");
+                Assert.Equal("m_a", Zdo(Game.World.Player).GetString(Key("KQueue"), "").Split('|')[0]);
+                Assert.Contains("Crew song: " + SongLib.Find("m_a").Title, MessageHud.instance.m_shown.Skip(before));
+            }
+        }
+        finally
+        {
+            Plugin.DisabledSongs.Value = disabled;
+            Plugin.ReshuffleSeconds.Value = reshuffle;
+        }
+    }
+
     [Fact]
     public void TheScanTellsTheKindByPrefixJoinsTheHalvesAndSkipsALoneHalf()
     {
