@@ -18,7 +18,7 @@ namespace BepInEx
             {
                 throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin] attribute.");
             }
-            Info = new PluginInfo(metadata, GetType().Assembly.Location);
+            Info = new PluginInfo(GetType().Assembly.Location);
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }
@@ -30,13 +30,10 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        internal PluginInfo(BepInPlugin metadata, string location)
+        internal PluginInfo(string location)
         {
-            Metadata = metadata;
             Location = location;
         }
-
-        public BepInPlugin Metadata { get; }
 
         // The plugin assembly's file path.
         public string Location { get; }

@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN, ACC, AIFF, IT, MOD, MPEG, OGGVORBIS, S3M, WAV, XM, XMA, VAG, AUDIOQUEUE }
+    public enum AudioType { MPEG, OGGVORBIS, WAV }
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
 

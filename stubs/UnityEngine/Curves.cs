@@ -10,10 +10,8 @@ namespace UnityEngine
         public Keyframe(float time, float value) { m_Time = time; m_Value = value; }
 
         public float time { get => m_Time; set => m_Time = value; }
-        public float value { get => m_Value; set => m_Value = value; }
     }
 
-    // Linear between keys, held flat past the ends.
     public class AnimationCurve
     {
         Keyframe[] m_Keys;
@@ -25,23 +23,6 @@ namespace UnityEngine
         }
 
         public Keyframe[] keys => (Keyframe[])m_Keys.Clone();
-
-        public float Evaluate(float time)
-        {
-            int n = m_Keys.Length;
-            if (n == 0) return 0f;
-            if (time <= m_Keys[0].time) return m_Keys[0].value;
-            for (int i = 1; i < n; i++)
-            {
-                Keyframe a = m_Keys[i - 1], b = m_Keys[i];
-                if (time <= b.time)
-                {
-                    float span = b.time - a.time;
-                    return span > 0f ? a.value + (b.value - a.value) * (time - a.time) / span : b.value;
-                }
-            }
-            return m_Keys[n - 1].value;
-        }
     }
 
     public struct GradientColorKey

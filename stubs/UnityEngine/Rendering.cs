@@ -6,14 +6,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum CameraEvent
-    {
-        BeforeDepthTexture, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture,
-        BeforeGBuffer, AfterGBuffer, BeforeLighting, AfterLighting, BeforeFinalPass, AfterFinalPass,
-        BeforeForwardOpaque, AfterForwardOpaque, BeforeImageEffectsOpaque, AfterImageEffectsOpaque,
-        BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha, BeforeImageEffects, AfterImageEffects,
-        AfterEverything, BeforeReflections, AfterReflections, BeforeHaloAndLensFlares, AfterHaloAndLensFlares
-    }
+    public enum CameraEvent { AfterHaloAndLensFlares }
 
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public enum StencilOp { Keep, Zero, Replace, IncrementSaturate, DecrementSaturate, Invert, IncrementWrap, DecrementWrap }
@@ -143,7 +136,6 @@ namespace UnityEngine
         public Vector4 GetVector(string name) { return _vectors.TryGetValue(name, out Vector4 v) ? v : default; }
 
         public void EnableKeyword(string keyword) { _keywords.Add(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return _keywords.Contains(keyword); }
     }
 
     public class Mesh : Object
@@ -389,7 +381,7 @@ namespace UnityEngine
         static bool Active(Camera c) { return c != null && c.gameObject != null && c.isActiveAndEnabled; }
     }
 
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
 
     public abstract class Texture : Object
     {
@@ -437,8 +429,6 @@ namespace UnityEngine
             _pixels[Index(x, y)] = c;
         }
 
-        public Color GetPixel(int x, int y) { return _pixels.Length == 0 ? default : _pixels[Index(x, y)]; }
-
         // The pixels are already where they are read from; there is no GPU copy to update.
         public void Apply() { }
 
@@ -456,7 +446,7 @@ namespace UnityEngine
     public class Sprite : Object { }
 
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperCenter }
 
     public class GUIStyle
     {

@@ -71,7 +71,6 @@ public class ZDO
     public long GetLong(int hash, long defaultValue = 0L) { return Get(hash, defaultValue); }
     public long GetLong(string name, long defaultValue = 0L) { return Get(name.GetStableHashCode(), defaultValue); }
     public float GetFloat(string name, float defaultValue = 0f) { return Get(name.GetStableHashCode(), defaultValue); }
-    public bool GetBool(int hash, bool defaultValue = false) { return Get(hash, defaultValue); }
 
     public void Set(int hash, string value) { _values[hash] = value; }
     public void Set(int hash, int value, bool okForNotOwner = false) { _values[hash] = value; }
