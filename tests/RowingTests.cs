@@ -15,7 +15,7 @@ public class RowingTests
     static Rowing.Spot Spot(World w, string side) { return Part(w, "SeaLegs_row_" + side).GetComponent<Rowing.Spot>(); }
 
     static float Sideways(World w) { return Vector3.Dot(w.Ship.GetComponent<Rigidbody>().linearVelocity, w.Ship.transform.right); }
-    static int Side(Player p) { return p.GetComponent<ZNetView>().GetZDO().GetInt(Rowing.RowKey); }
+    static int Side(Player p) { return Song.Zdo(p).GetInt(Rowing.RowKey); }
 
     static void StandAt(Rowing.Spot spot)
     {
@@ -27,7 +27,7 @@ public class RowingTests
     static void Crew(World w, params int[] sides)
     {
         Game.Do("crew " + sides.Length);
-        for (int i = 0; i < sides.Length; i++) w.Crew[i].GetComponent<ZNetView>().GetZDO().Set(Rowing.RowKey, sides[i]);
+        for (int i = 0; i < sides.Length; i++) Song.Zdo(w.Crew[i]).Set(Rowing.RowKey, sides[i]);
     }
 
     [Fact]

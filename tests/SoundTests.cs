@@ -15,8 +15,6 @@ public class SoundTests
     // The key a playlist field is published under on the player's ZDO.
     static string Key(string field) { return (string)typeof(Shanty).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue(); }
 
-    static ZDO Zdo(Player p) { return p.GetComponent<ZNetView>().GetZDO(); }
-
     static string F(float v) { return v.ToString("0.00", CultureInfo.InvariantCulture); }
 
     static string Logged(Action a)
@@ -52,7 +50,7 @@ public class SoundTests
             Game.Do("board", "key K", "wait 6");
             string sound = Game.Look().Split('\n').Single(l => l.StartsWith("sound: "));
 
-            ZDO me = Zdo(Game.World.Player);
+            ZDO me = Song.Zdo(Game.World.Player);
             string[] queue = me.GetString(Key("KQueue"), "").Split('|');
             Assert.True(queue.Length >= 3);
             for (int i = 0; i < queue.Length; i++) Assert.Equal(i % 3 != 2, SongLib.Find(queue[i]).Sung);
@@ -96,7 +94,7 @@ public class SoundTests
                 Frames.Run(Plugin.ReshuffleSeconds.Value);
                 int before = MessageHud.instance.m_shown.Count;
                 Game.Do("board", "key K", "wait 6");
-                Assert.Equal("m_a", Zdo(Game.World.Player).GetString(Key("KQueue"), "").Split('|')[0]);
+                Assert.Equal("m_a", Song.Zdo(Game.World.Player).GetString(Key("KQueue"), "").Split('|')[0]);
                 Assert.Contains("Crew song: " + SongLib.Find("m_a").Title, MessageHud.instance.m_shown.Skip(before));
             }
         }
@@ -128,7 +126,7 @@ public class SoundTests
         Game.Fresh();
         Game.Do("board", "crew 2");
         string ship = Game.World.Ship.GetComponent<ZNetView>().GetZDO().m_uid.ToString();
-        ZDO me = Zdo(Game.World.Player);
+        ZDO me = Song.Zdo(Game.World.Player);
         // Born and Gen published by the first and the second crewmate, and whose playlist wins.
         foreach ((long born0, int gen0, long born1, int gen1, int winner) in new[] { (40L, 9, 30L, 1, 1), (20L, 1, 20L, 2, 1), (10L, 1, 10L, 1, 0) })
         {
@@ -136,7 +134,7 @@ public class SoundTests
             long live = (long)(ZNet.instance.GetTimeSeconds() * 1000.0) - (long)(Plugin.ReshuffleSeconds.Value * 1000f) + 2000L;
             for (int i = 0; i < 2; i++)
             {
-                ZDO z = Zdo(Game.World.Crew[i]);
+                ZDO z = Song.Zdo(Game.World.Crew[i]);
                 z.Set(Key("KBorn"), i == 0 ? born0 : born1);
                 z.Set(Key("KGen"), i == 0 ? gen0 : gen1);
                 z.Set(Key("KShip"), ship);

@@ -56,17 +56,6 @@ namespace UnityEngine
         public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
         public virtual Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
 
-        // The world box around a local box, through the transform.
-        internal Bounds WorldBounds(Bounds local)
-        {
-            Matrix4x4 m = transform.localToWorldMatrix;
-            Bounds b = new Bounds(m.MultiplyPoint3x4(local.min), Vector3.zero);
-            for (int i = 1; i < 8; i++)
-                b.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? local.min.x : local.max.x,
-                    (i & 2) == 0 ? local.min.y : local.max.y, (i & 4) == 0 ? local.min.z : local.max.z)));
-            return b;
-        }
-
         internal bool Usable(int layerMask, QueryTriggerInteraction triggers)
         {
             return !Destroyed && enabled && gameObject.activeInHierarchy && (layerMask & (1 << gameObject.layer)) != 0
@@ -78,13 +67,13 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds { get { return WorldBounds(new Bounds(center, size)); } }
+        public override Bounds bounds { get { return transform.WorldBox(new Bounds(center, size)); } }
     }
 
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public override Bounds bounds { get { return sharedMesh != null ? WorldBounds(sharedMesh.bounds) : base.bounds; } }
+        public override Bounds bounds { get { return sharedMesh != null ? transform.WorldBox(sharedMesh.bounds) : base.bounds; } }
     }
 
     public struct RaycastHit

@@ -231,17 +231,6 @@ namespace UnityEngine
 
         // The world box; a renderer with nothing to show has an empty box at its position.
         public virtual Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
-
-        // The world box around a local box, through this renderer's transform.
-        internal Bounds World(Bounds local)
-        {
-            Matrix4x4 m = transform.localToWorldMatrix;
-            Vector3 lo = local.min, hi = local.max;
-            Bounds b = new Bounds(m.MultiplyPoint3x4(lo), Vector3.zero);
-            for (int i = 1; i < 8; i++)
-                b.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? lo.x : hi.x, (i & 2) == 0 ? lo.y : hi.y, (i & 4) == 0 ? lo.z : hi.z)));
-            return b;
-        }
     }
 
     public class MeshRenderer : Renderer
@@ -251,7 +240,7 @@ namespace UnityEngine
             get
             {
                 MeshFilter f = GetComponent<MeshFilter>();
-                return f != null && f.sharedMesh != null ? World(f.sharedMesh.bounds) : base.bounds;
+                return f != null && f.sharedMesh != null ? transform.WorldBox(f.sharedMesh.bounds) : base.bounds;
             }
         }
     }
@@ -260,7 +249,7 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
 
-        public override Bounds bounds { get { return sharedMesh != null ? World(sharedMesh.bounds) : base.bounds; } }
+        public override Bounds bounds { get { return sharedMesh != null ? transform.WorldBox(sharedMesh.bounds) : base.bounds; } }
     }
 
     public class LineRenderer : Renderer
