@@ -37,6 +37,7 @@ public class SoundTests
     [Fact]
     public void SingingAboardPlaysTheSharedPlaylistWithVoicesAtTheirPitchAndTheMusicDown()
     {
+        Game.Fresh();
         Shanty.Voice voice = Plugin.VoiceType.Value;
         float reshuffle = Plugin.ReshuffleSeconds.Value;
         try
@@ -82,6 +83,7 @@ public class SoundTests
     [Fact]
     public void EachNewPlaylistNamesItsSongEvenOnTheClipJustHeard()
     {
+        Game.Fresh();
         string disabled = Plugin.DisabledSongs.Value;
         float reshuffle = Plugin.ReshuffleSeconds.Value;
         try
