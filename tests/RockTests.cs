@@ -83,7 +83,7 @@ public class RockTests
             Mesh shape = new Mesh();
             shape.vertices = new[] { new Vector3(-0.5f, -0.5f, 0f), new Vector3(0.5f, -0.5f, 0f), new Vector3(0f, 0.5f, 0.5f) };
             shape.triangles = new[] { 0, 1, 2 };
-            shape.UploadMeshData(true);
+            typeof(Mesh).GetProperty(nameof(Mesh.isReadable)).SetValue(shape, false);
             MeshCollider low = Rock<MeshCollider>(made, new Vector3(6f, Water, 10f));
             MeshCollider tall = Rock<MeshCollider>(made, new Vector3(9f, Water + 1f, 10f));
             low.sharedMesh = tall.sharedMesh = shape;

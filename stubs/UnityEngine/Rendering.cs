@@ -190,12 +190,6 @@ namespace UnityEngine
             bounds = b;
         }
 
-        // Nothing goes to a GPU here; marking it no longer readable is what remains.
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-            if (markNoLongerReadable) isReadable = false;
-        }
-
         T[] Read<T>(T[] a) { return isReadable ? (T[])a.Clone() : new T[0]; }
         static T[] Copy<T>(T[] a) { return a != null ? (T[])a.Clone() : new T[0]; }
     }
