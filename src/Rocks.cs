@@ -155,6 +155,14 @@ internal static class Rocks
             }
         }
 
+        // Emptied all at once past Cap, before this scan picks any rock, so no baked mesh it
+        // destroys is still drawn; this and later scans rebuild the entries they need.
+        if (Cache.Count > Cap)
+        {
+            foreach (Rock old in Cache.Values)
+                if (old != null && old.Baked != null) Object.Destroy(old.Baked);
+            Cache.Clear();
+        }
         int n = Physics.OverlapSphereNonAlloc(from, range, Hits, _mask, QueryTriggerInteraction.Ignore);
         Near.Clear();
         int p = 0;
@@ -196,9 +204,6 @@ internal static class Rocks
             }
         }
 
-        // Emptied all at once past Cap, and later scans rebuild the entries they need.
-        if (Cache.Count > Cap)
-            Cache.Clear();
         if (created > 0)
             Plugin.Debug($"[rocks] {n} colliders around the boat, showing {p} (cut to the band) + {whole} (whole, shape not copyable); {created} new; water {water:0.0}");
     }

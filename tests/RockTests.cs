@@ -1,6 +1,7 @@
 // Rock silhouettes at the helm: the pick (band, exclusions, search ahead) and what the camera's buffer draws.
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using SeaLegs;
 using UnityEngine;
@@ -163,5 +164,27 @@ public class RockTests
             Assert.Contains("fills 2 " + Alpha(Plugin.RockColor.Value, Plugin.RockOpacity.Value), RockLine());
         }
         finally { Plugin.RockStyle.Value = kept; }
+    }
+
+    [Fact]
+    public void TheMeshesBakedForRocksAreDestroyedWhenTheFullCacheIsEmptied()
+    {
+        Game.Fresh();
+        float y = Water - Plugin.RockDepth.Value * 0.5f;
+        int cap = (int)typeof(Rocks).GetField("Cap", BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue();
+        Game.Do("board", "helm", "wait 1.1");
+        // Each round brings a thousand new rocks into one scan, until the cache has been past its cap.
+        List<Mesh> first = null;
+        for (int round = 0; round <= cap / 1000; round++)
+        {
+            HashSet<Mesh> before = new HashSet<Mesh>(Resources.FindObjectsOfTypeAll<Mesh>());
+            List<GameObject> made = new List<GameObject>();
+            for (int i = 0; i < 1000; i++) Rock(made, new Vector3(i % 40 - 20f, y, i / 40 - 12f), 0.5f);
+            Game.Do("wait 1");
+            first ??= Resources.FindObjectsOfTypeAll<Mesh>().Where(m => !before.Contains(m)).ToList();
+            Gone(made);
+        }
+        Assert.Equal(1000, first.Count);
+        Assert.All(first, m => Assert.True(m == null));
     }
 }
