@@ -47,7 +47,8 @@ internal static class HelmView
 	internal static void Update()
 	{
 		Ship ship = Plugin.Steering();
-		if (ship != _ship)
+		// Compared as references, so a steered ship that was destroyed (equal to null for Unity) is still left.
+		if (!ReferenceEquals(ship, _ship))
 		{
 			// The old ship is restored before the new one is touched. Leave does nothing when no
 			// ship is held.
@@ -198,7 +199,8 @@ internal static class HelmView
 
 	internal static void Leave()
 	{
-		if (_ship == null) return;
+		// A destroyed ship still has its clones and the raised clamp to put back.
+		if (ReferenceEquals(_ship, null)) return;
 		Plugin.Debug("[helm] left the helm");
 		SailOff();
 
