@@ -141,6 +141,9 @@ namespace SeaLegs
             // started.
             if (!me.IsAttached())
             {
+                // The hold made above is not kept, since Drop only cleans up after rowing.
+                Object.Destroy(holder);
+                spot.Hold = spot.transform;
                 Plugin.Debug("[row] the game did not hold you at the " + (spot.Side < 0 ? "left" : "right") + " spot");
                 return false;
             }
