@@ -86,7 +86,9 @@ namespace SeaLegs
                 if (gone != null) foreach (Ship s in gone) Drop(s);
             }
 
-            if (_rowingAt == null) return;
+            // Compared as a reference, so rowing on a ship that was destroyed (a spot equal to
+            // null for Unity) is still stopped below.
+            if (ReferenceEquals(_rowingAt, null)) return;
 
             // Being moved to any other attach point, or taking the controls, also ends rowing.
             if (me == null || me.IsDead() || _rowingAt.Ship == null || !me.IsAttached()
@@ -156,7 +158,7 @@ namespace SeaLegs
 
         internal static void StopRowing()
         {
-            if (_rowingAt == null) return;
+            if (ReferenceEquals(_rowingAt, null)) return;
             Spot spot = _rowingAt;
             // Cleared first, so any call back into StopRowing during the teardown returns at once.
             _rowingAt = null;
