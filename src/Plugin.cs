@@ -268,7 +268,7 @@ namespace SeaLegs
 
             // Scans next to the plugin DLL before any patch is applied, so the song list exists by
             // the time patched game code runs.
-            SongLib.Scan((Path.GetDirectoryName(Info.Location)));
+            SongLib.Scan(Path.GetDirectoryName(Info.Location));
 
             // Applied only after every Config.Bind above, so no patch can read a ConfigEntry that
             // is still null.
