@@ -455,7 +455,7 @@ namespace SeaLegs
 
         // A virtual semitone level per character, for the pitch shifter.
 
-        private static float _writtenVoice = -999f;
+        private static float _writtenVoice = NoVoice;
 
         private static float Level(Voice v, bool female)
         {
@@ -549,7 +549,6 @@ namespace SeaLegs
                 {
                     pos = (Now() - _me.Start) / 1000.0;
                 }
-                // Load the next tune early so it is ready in time.
                 SongLib.Track next = SongLib.Find(_me.Next);
                 // The next tune and its vocals are loaded early so they are ready in time.
                 SongLib.Get(next);
