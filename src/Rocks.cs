@@ -165,7 +165,7 @@ internal static class Rocks
         }
         int n = Physics.OverlapSphereNonAlloc(from, range, Hits, _mask, QueryTriggerInteraction.Ignore);
         Near.Clear();
-        int p = 0;
+        int cut = 0;
         int whole = 0;
         int created = 0;
         for (int i = 0; i < n; i++)
@@ -195,7 +195,7 @@ internal static class Rocks
             if (r.Baked != null)
             {
                 Near.Add(r);
-                p++;
+                cut++;
             }
             else if (r.Shape != null && r.Top < water + 1f)
             {
@@ -205,7 +205,7 @@ internal static class Rocks
         }
 
         if (created > 0)
-            Plugin.Debug($"[rocks] {n} colliders around the boat, showing {p} (cut to the band) + {whole} (whole, shape not copyable); {created} new; water {water:0.0}");
+            Plugin.Debug($"[rocks] {n} colliders around the boat, showing {cut} (cut to the band) + {whole} (whole, shape not copyable); {created} new; water {water:0.0}");
     }
 
     /// <summary>
@@ -226,9 +226,9 @@ internal static class Rocks
 
         // Top of the box, not of the shape.
         var rock = new Rock { Top = b.max.y };
-        var baked = c as MeshCollider;
+        var meshCollider = c as MeshCollider;
         Mesh mesh = null;
-        if (baked != null) mesh = baked.sharedMesh;
+        if (meshCollider != null) mesh = meshCollider.sharedMesh;
         var box = c as BoxCollider;
         Matrix4x4 m = c.transform.localToWorldMatrix;
         if (box != null)
@@ -254,22 +254,22 @@ internal static class Rocks
                 for (int j = 0; j < vertices.Length; j++)
                     vertices[j] = m.MultiplyPoint3x4(vertices[j]);
 
-                var baked_mesh = new Mesh();
-                baked_mesh.name = "Sea Legs rock " + c.name;
+                var bakedMesh = new Mesh();
+                bakedMesh.name = "Sea Legs rock " + c.name;
                 // 16-bit indices reach only 65535 vertices, so larger meshes switch to 32-bit
                 // indices.
                 if (vertices.Length > 65000)
-                    baked_mesh.indexFormat = IndexFormat.UInt32;
-                baked_mesh.vertices = vertices;
+                    bakedMesh.indexFormat = IndexFormat.UInt32;
+                bakedMesh.vertices = vertices;
                 // White vertex colours, which the UI shader multiplies the fill with.
                 var colors = new Color32[vertices.Length];
                 for (int k = 0; k < colors.Length; k++)
                     colors[k] = new Color32(255, 255, 255, 255);
-                baked_mesh.colors32 = colors;
-                baked_mesh.triangles = triangles;
-                baked_mesh.RecalculateBounds();
+                bakedMesh.colors32 = colors;
+                bakedMesh.triangles = triangles;
+                bakedMesh.RecalculateBounds();
 
-                rock.Baked = baked_mesh;
+                rock.Baked = bakedMesh;
                 return rock;
             }
         }
@@ -316,8 +316,8 @@ internal static class Rocks
         float opacity = Plugin.RockOpacity.Value;
         Color fill = Plugin.RockColor.Value;
         fill.a = opacity;
-        Color abovecolour = Plugin.RockAboveColor.Value;
-        abovecolour.a = opacity;
+        Color aboveColour = Plugin.RockAboveColor.Value;
+        aboveColour.a = opacity;
         var style = Plugin.RockStyle.Value;
         bool outlined = style != Plugin.RockLook.Fill;
         bool filled = style != Plugin.RockLook.Outline;
@@ -366,7 +366,7 @@ internal static class Rocks
             _cb.DrawMesh(_quad, Matrix4x4.identity, _fillBelow);
             if (land)
             {
-                _fillAbove.SetColor("_Color", abovecolour);
+                _fillAbove.SetColor("_Color", aboveColour);
                 _cb.DrawMesh(_quad, Matrix4x4.identity, _fillAbove);
             }
         }
@@ -376,10 +376,10 @@ internal static class Rocks
             // The ring is 2.5 times as opaque as the fill, capped at 1. An opacity of 0.3 gives
             // 0.75, and 0.4 or more gives 1.
             fill.a = Mathf.Min(1f, opacity * 2.5f);
-            abovecolour.a = fill.a;
+            aboveColour.a = fill.a;
             if (land)
             {
-                _ringAbove.SetColor("_Color", abovecolour);
+                _ringAbove.SetColor("_Color", aboveColour);
                 _cb.DrawMesh(_quad, Matrix4x4.identity, _ringAbove);
             }
 
