@@ -309,14 +309,13 @@ namespace SeaLegs
                     + ", size " + r.bounds.size.ToString("0.0") + "]");
 
                 List<Vector3> local = new List<Vector3>();
-                LineRenderer segment = r as LineRenderer;
-                if (segment != null)
+                if (line != null)
                 {
-                    for (int v = 0; v < segment.positionCount; v++)
+                    for (int v = 0; v < line.positionCount; v++)
                     {
-                        local.Add(segment.useWorldSpace
-                            ? segment.GetPosition(v)
-                            : segment.transform.TransformPoint(segment.GetPosition(v)));
+                        local.Add(line.useWorldSpace
+                            ? line.GetPosition(v)
+                            : line.transform.TransformPoint(line.GetPosition(v)));
                     }
                 }
                 else if (mesh != null && mesh.isReadable)
@@ -346,7 +345,7 @@ namespace SeaLegs
                     Vector3 l = tr.InverseTransformPoint(w);
                     float dx = l.x - center.x;
                     // Points within 0.4 m of the middle cannot be given a side.
-                    if (Mathf.Abs(dx) < 0.4f) continue; // too close to the middle
+                    if (Mathf.Abs(dx) < 0.4f) continue;
                     group[dx < 0f ? 0 : 1].Add(l);
                 }
             }
@@ -400,16 +399,16 @@ namespace SeaLegs
             // m after deck has been found is the edge.
             for (float o = 0.3f; o < half + 1f; o += 0.1f)
             {
-                float ship_y = DeckHit(ship, body, new Vector3(cx + side * o, deckY, z));
-                if (float.IsNaN(ship_y))
+                float hitY = DeckHit(ship, body, new Vector3(cx + side * o, deckY, z));
+                if (float.IsNaN(hitY))
                 {
                     // Nothing under this point after there has already been
                     // deck: the edge has been passed.
                     if (found) break;
                     continue;
                 }
-                if (ship_y > deckY + 0.45f) break;
-                if (ship_y < deckY - 0.8f) { if (found) break; continue; }
+                if (hitY > deckY + 0.45f) break;
+                if (hitY < deckY - 0.8f) { if (found) break; continue; }
                 found = true;
                 inset = o;
             }
@@ -423,7 +422,7 @@ namespace SeaLegs
             Transform tr = ship.transform;
             // The ray runs from 1.6 m above the given height to 1.9 m below it.
             Vector3 from = tr.TransformPoint(new Vector3(local.x, local.y + 1.6f, local.z));
-            float hitting = float.NaN;
+            float highest = float.NaN;
             foreach (RaycastHit hit in Physics.RaycastAll(from, -tr.up, 3.5f, ~0, QueryTriggerInteraction.Ignore))
             {
                 if (hit.collider == null || hit.normal.y < 0.6f) continue;
@@ -432,9 +431,9 @@ namespace SeaLegs
                 // A character standing there is not read as deck.
                 if (hit.collider.GetComponentInParent<Character>() != null) continue;
                 float y = tr.InverseTransformPoint(hit.point).y;
-                if (float.IsNaN(hitting) || y > hitting) hitting = y;
+                if (float.IsNaN(highest) || y > highest) highest = y;
             }
-            return hitting;
+            return highest;
         }
 
         private static float Deck(Ship ship, Rigidbody body, Vector3 local)
@@ -442,22 +441,22 @@ namespace SeaLegs
             Transform tr = ship.transform;
             // Searches 4 m above and below the spot.
             Vector3 from = tr.TransformPoint(local + Vector3.up * 4f);
-            float hitting = float.NegativeInfinity;
+            float highest = float.NegativeInfinity;
             foreach (RaycastHit hit in Physics.RaycastAll(from, -tr.up, 8f, ~0, QueryTriggerInteraction.Ignore))
             {
                 if (hit.collider == null || hit.normal.y < 0.6f) continue;
                 if (hit.collider.attachedRigidbody != body && hit.collider.GetComponentInParent<Ship>() != ship) continue;
                 float y = tr.InverseTransformPoint(hit.point).y;
-                if (y > hitting) hitting = y;
+                if (y > highest) highest = y;
             }
             // No deck under the spot at all: stay at the height the local
             // player is standing at rather than sinking.
-            if (float.IsNegativeInfinity(hitting))
+            if (float.IsNegativeInfinity(highest))
             {
                 Player me = Player.m_localPlayer;
                 return me != null ? tr.InverseTransformPoint(me.transform.position).y : local.y;
             }
-            return hitting;
+            return highest;
         }
 
         private static Material Mat()
