@@ -412,9 +412,9 @@ namespace SeaLegs
                     float ang = (-70f + d * 35f) * Mathf.Deg2Rad;
                     float dist = 4f + u * 9f;
                     Vector2 fp = new Vector2(Mathf.Sin(ang), -Mathf.Cos(ang)) * dist;
-                    float size2 = 4f - u * 1.5f;
+                    float dropSize = 4f - u * 1.5f;
                     GUI.color = new Color(1f, 0.96f, 0.82f, a * (1f - u * 0.5f));
-                    GUI.DrawTexture(new Rect(cx + fp.x - size2 / 2f, top + 3f + fp.y - size2 / 2f, size2, size2), Texture2D.whiteTexture);
+                    GUI.DrawTexture(new Rect(cx + fp.x - dropSize / 2f, top + 3f + fp.y - dropSize / 2f, dropSize, dropSize), Texture2D.whiteTexture);
                 }
             }
 

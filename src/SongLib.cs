@@ -37,7 +37,7 @@ namespace SeaLegs
         private static readonly HashSet<string> Failed = new HashSet<string>();
         private const int KeepClips = 6;
 
-        internal static string UserFolder => Path.Combine(Paths.ConfigPath, "SeaLegs" + Path.DirectorySeparatorChar + "songs");
+        internal static string UserFolder => Path.Combine(Paths.ConfigPath, "SeaLegs", "songs");
 
         internal static void Scan(string pluginDir)
         {
